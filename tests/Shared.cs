@@ -18,6 +18,10 @@ namespace OceanDrive {
             return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
                 .Invoke(owner is Type ? null : owner, args);
         }
+        // Each test starts from no settings, bindings or logs.
+        public static void Fresh() {
+            if (Directory.Exists(Store.Dir)) Directory.Delete(Store.Dir, true);
+        }
         // A game folder: game.exe and some files standing for its shaders.
         public static string GameFolder(int files) {
             string folder = Path.Combine(Path.GetTempPath(), "od-game-" + Guid.NewGuid().ToString("N"));
