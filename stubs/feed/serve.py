@@ -8,16 +8,18 @@ server for this machine only (127.0.0.1), with a self-signed certificate for loc
 The certificate is made once with openssl, beside this file (localhost.crt, localhost.key).
 Mono trusts it after: cert-sync --user stubs/feed/localhost.crt
 """
-import functools, http.server, os, ssl, subprocess, sys
+import functools, http.server, os, ssl, subprocess, sys, uuid
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 CERT, KEY = os.path.join(HERE, "localhost.crt"), os.path.join(HERE, "localhost.key")
 
 
+# Each certificate gets a subject of its own, so that Mono, which looks up issuers by subject, never
+# takes an older one of another checkout for it.
 def make_cert():
     if not os.path.exists(CERT):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "365",
-                        "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1",
+                        "-subj", "/O=Ocean Drive feed stand-in %s/CN=localhost" % uuid.uuid4().hex, "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1",
                         "-keyout", KEY, "-out", CERT], check=True, capture_output=True)
 
 
