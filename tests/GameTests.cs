@@ -9,8 +9,6 @@ using Xunit;
 namespace OceanDrive {
     // The launcher window in this process, with victory.exe's stand-in beside it as in a release.
     public class GameTests {
-        static readonly string Here = Path.GetDirectoryName(new Uri(typeof(GameTests).Assembly.CodeBase).LocalPath);
-
         public GameTests() { Shared.Fresh(); }
 
         static MainForm Launcher(string game, string cache) {
@@ -20,7 +18,7 @@ namespace OceanDrive {
             store.Set("cache_dir", cache);
             store.Save();
             MainForm form = new MainForm(new string[0]);
-            typeof(MainForm).GetField("here", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Here);
+            typeof(MainForm).GetField("here", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Shared.Here);
             form.Show();
             return form;
         }

@@ -10,12 +10,11 @@ namespace OceanDrive {
     // The launcher run as a player starts it, with victory.exe's stand-in beside it and a data
     // folder of its own.
     public class PlayTests {
-        static readonly string Here = Path.GetDirectoryName(new Uri(typeof(PlayTests).Assembly.CodeBase).LocalPath);
         readonly string data = Path.Combine(Path.GetTempPath(), "od-data-" + Guid.NewGuid().ToString("N"));
         string Dir { get { return Path.Combine(data, "OceanDrive"); } }
 
         Process Launcher(params string[] args) {
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Here, "OceanDrive.exe"), string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Shared.Here, "OceanDrive.exe"), string.Join(" ", args.Select(a => "\"" + a + "\"")));
             info.UseShellExecute = false;
             info.EnvironmentVariables["XDG_DATA_HOME"] = data;
             return Process.Start(info);
@@ -91,7 +90,7 @@ namespace OceanDrive {
         public void Windows10WithoutD3d12CoreAsksForItAndGetD3d12PutsItThere() {
             string here = Path.Combine(Path.GetTempPath(), "od-here-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(here);
-            File.Copy(Path.Combine(Here, "victory.exe"), Path.Combine(here, "victory.exe"));
+            File.Copy(Path.Combine(Shared.Here, "victory.exe"), Path.Combine(here, "victory.exe"));
             const string version = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
             try {
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(version)) key.SetValue("CurrentBuildNumber", "22631");

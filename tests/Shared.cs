@@ -9,6 +9,8 @@ using Xunit;
 
 namespace OceanDrive {
     static class Shared {
+        // The tests' build folder, where OceanDrive.exe and victory.exe's stand-in stand side by side.
+        public static readonly string Here = Path.GetDirectoryName(new Uri(typeof(Shared).Assembly.CodeBase).LocalPath);
         // A private member of the code under test, by name.
         public static T Get<T>(object owner, string name) {
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);

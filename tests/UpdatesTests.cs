@@ -14,7 +14,6 @@ namespace OceanDrive {
     // Against the feed's stand-in, stubs/feed/serve.py, on this machine; tests/run.sh has Mono
     // trust its certificate.
     public class UpdatesTests : IDisposable {
-        static readonly string Here = Path.GetDirectoryName(new Uri(typeof(UpdatesTests).Assembly.CodeBase).LocalPath);
         readonly string site = Path.Combine(Path.GetTempPath(), "od-site-" + Guid.NewGuid().ToString("N"));
         readonly Process server;
         readonly string address;
@@ -26,7 +25,7 @@ namespace OceanDrive {
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.GetFullPath(Path.Combine(Here, "../../../../stubs/feed/serve.py")) + "\" \"" + site + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.GetFullPath(Path.Combine(Shared.Here, "../../../../stubs/feed/serve.py")) + "\" \"" + site + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
             server.StandardOutput.ReadLine();
             address = "https://localhost:" + port + "/";
         }
@@ -102,9 +101,9 @@ namespace OceanDrive {
         public void InstallReplacesTheLaunchersFilesAndStartsTheNewOne() {
             string here = Path.Combine(Path.GetTempPath(), "od-install-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(here, "D3D12"));
-            byte[] old = File.ReadAllBytes(Path.Combine(Here, "OceanDrive.exe"));
+            byte[] old = File.ReadAllBytes(Path.Combine(Shared.Here, "OceanDrive.exe"));
             // The new launcher here is victory.exe's stand-in, which ends at once.
-            byte[] next = File.ReadAllBytes(Path.Combine(Here, "victory.exe"));
+            byte[] next = File.ReadAllBytes(Path.Combine(Shared.Here, "victory.exe"));
             File.WriteAllBytes(Path.Combine(here, "OceanDrive.exe"), old);
             File.WriteAllText(Path.Combine(here, "notes.txt"), "1.0.0");
             File.WriteAllText(Path.Combine(here, "settings-kept.txt"), "kept");
