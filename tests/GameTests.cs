@@ -24,8 +24,7 @@ namespace OceanDrive {
         }
 
         static string Cache(int pipelines) {
-            string cache = Path.Combine(Path.GetTempPath(), "od-cache-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(cache);
+            string cache = Shared.Folder();
             File.WriteAllText(Path.Combine(cache, "pipelines.txt"), pipelines.ToString());
             return cache;
         }

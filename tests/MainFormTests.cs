@@ -41,10 +41,7 @@ namespace OceanDrive {
 
         [Fact]
         public void StreamlineIsFoundUpToThreeFoldersDownOutsideDevelopmentBuilds() {
-            string root = Path.Combine(Path.GetTempPath(), "od-sl-" + Guid.NewGuid().ToString("N"));
-            string development = Path.Combine(root, "bin", "development"), x64 = Path.Combine(root, "bin", "x64");
-            Directory.CreateDirectory(development);
-            File.WriteAllText(Path.Combine(development, "sl.interposer.dll"), "");
+            string root = Shared.Folder("bin/development/sl.interposer.dll"), x64 = Path.Combine(root, "bin", "x64");
             Assert.Null(Shared.Call(typeof(MainForm), "InterposerFolder", root, 3));
             Directory.CreateDirectory(x64);
             File.WriteAllText(Path.Combine(x64, "sl.interposer.dll"), "");

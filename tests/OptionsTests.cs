@@ -21,9 +21,7 @@ namespace OceanDrive {
 
         [Fact]
         public void FsrOrLosslessLowersQualityDlssToBalancedAndSaves() {
-            string sl = Path.Combine(Path.GetTempPath(), "od-sl-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(sl);
-            File.WriteAllText(Path.Combine(sl, "sl.interposer.dll"), "");
+            string sl = Shared.Folder("sl.interposer.dll");
             Store store = Store.Load();
             store.Set("streamline_dir", sl);
             Card card = new Card { Name = "NVIDIA GeForce RTX 4070", Gb = 12 };

@@ -87,8 +87,7 @@ namespace OceanDrive {
 
         [Fact]
         public void Windows10WithoutD3d12CoreAsksForItAndGetD3d12PutsItThere() {
-            string here = Path.Combine(Path.GetTempPath(), "od-here-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(here);
+            string here = Shared.Folder();
             File.Copy(Path.Combine(Shared.Here, "victory.exe"), Path.Combine(here, "victory.exe"));
             const string version = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
             try {

@@ -7,27 +7,18 @@ namespace OceanDrive {
     public class SettingsTests {
         public SettingsTests() { Shared.Fresh(); }
 
-        static string Folder(params string[] files) {
-            string folder = Path.Combine(Path.GetTempPath(), "od-find-" + Guid.NewGuid().ToString("N"));
-            foreach (string file in files) {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file)));
-                File.WriteAllText(Path.Combine(folder, file), "");
-            }
-            return folder;
-        }
-
         [Fact]
         public void FindExecutableTakesALoneExeOrTheOneStartingWithGame() {
-            string lone = Folder("title.exe");
+            string lone = Shared.Folder("title.exe");
             Assert.Equal(Path.Combine(lone, "title.exe"), Settings.FindExecutable(lone));
-            string several = Folder("launcher.exe", "GameApp.exe", "crash.exe");
+            string several = Shared.Folder("launcher.exe", "GameApp.exe", "crash.exe");
             Assert.Equal(Path.Combine(several, "GameApp.exe"), Settings.FindExecutable(several));
-            Assert.Null(Settings.FindExecutable(Folder("a.exe", "b.exe")));
-            Assert.Null(Settings.FindExecutable(Folder("game1.exe", "game2.exe")));
+            Assert.Null(Settings.FindExecutable(Shared.Folder("a.exe", "b.exe")));
+            Assert.Null(Settings.FindExecutable(Shared.Folder("game1.exe", "game2.exe")));
             // The folder above: one level down is searched, not two.
-            string above = Folder("sub/game.exe");
+            string above = Shared.Folder("sub/game.exe");
             Assert.Equal(Path.Combine(above, "sub", "game.exe"), Settings.FindExecutable(above));
-            Assert.Null(Settings.FindExecutable(Folder("sub/deeper/game.exe")));
+            Assert.Null(Settings.FindExecutable(Shared.Folder("sub/deeper/game.exe")));
         }
 
         static Dictionary<string, string> Env(Card card, params string[] pairs) {
@@ -39,7 +30,7 @@ namespace OceanDrive {
         [Fact]
         public void EnvironmentFollowsEachSetting() {
             Card rtx50 = new Card { Name = "NVIDIA GeForce RTX 5080", Gb = 16 };
-            string sl = Folder("sl.interposer.dll");
+            string sl = Shared.Folder("sl.interposer.dll");
             Dictionary<string, string> env = Env(rtx50, "resolution", "1440", "streamline_dir", sl, "dlss", "quality", "framegen", "4",
                 "vram", "8", "textures", "ondemand", "water", "nopatches", "ambient", "1.3", "display", "borderless", "fps", "60",
                 "profile", "3", "log", "warn");
@@ -66,10 +57,10 @@ namespace OceanDrive {
         public void DlssAndFrameGenerationNeedStreamlineAndTheRightCard() {
             Card rtx40 = new Card { Name = "NVIDIA GeForce RTX 4070", Gb = 12 };
             Assert.False(Env(rtx40, "dlss", "quality").ContainsKey("VICTORY_DLSS"));
-            Dictionary<string, string> env = Env(rtx40, "streamline_dir", Folder("sl.interposer.dll"), "framegen", "4");
+            Dictionary<string, string> env = Env(rtx40, "streamline_dir", Shared.Folder("sl.interposer.dll"), "framegen", "4");
             Assert.Equal("1", env["VICTORY_FRAMEGEN"]);
             Assert.False(env.ContainsKey("VICTORY_FRAMEGEN_FRAMES"));
-            Assert.False(Env(new Card { Name = "AMD Radeon RX 7800 XT", Gb = 16 }, "streamline_dir", Folder("sl.interposer.dll")).ContainsKey("VICTORY_DLSS"));
+            Assert.False(Env(new Card { Name = "AMD Radeon RX 7800 XT", Gb = 16 }, "streamline_dir", Shared.Folder("sl.interposer.dll")).ContainsKey("VICTORY_DLSS"));
             env = Env(rtx40, "framegen", "fsr");
             Assert.Equal("1", env["VICTORY_FSR_FRAMEGEN"]);
             Assert.False(env.ContainsKey("VICTORY_FRAMEGEN"));

@@ -24,6 +24,16 @@ namespace OceanDrive {
         public static void Fresh() {
             if (Directory.Exists(Store.Dir)) Directory.Delete(Store.Dir, true);
         }
+        // A new folder holding the given empty files.
+        public static string Folder(params string[] files) {
+            string folder = Path.Combine(Path.GetTempPath(), "od-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in files) {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file)));
+                File.WriteAllText(Path.Combine(folder, file), "");
+            }
+            return folder;
+        }
         // A game folder: game.exe and some files standing for its shaders.
         public static string GameFolder(int files) {
             string folder = Path.Combine(Path.GetTempPath(), "od-game-" + Guid.NewGuid().ToString("N"));
