@@ -20,6 +20,8 @@ namespace OceanDrive {
                 if (all == null) return best;
                 // 0000, 0001, ...: one key an adapter, with its name and its memory in bytes.
                 foreach (string sub in all.GetSubKeyNames()) {
+                    // Windows lets no one open the Properties subkey (OpenSubKey throws SecurityException); key names ignore case.
+                    if (string.Equals(sub, "Properties", StringComparison.OrdinalIgnoreCase)) continue;
                     using (RegistryKey adapter = all.OpenSubKey(sub)) {
                         object name = adapter == null ? null : adapter.GetValue("DriverDesc");
                         object memory = adapter == null ? null : adapter.GetValue("HardwareInformation.qwMemorySize");
