@@ -61,7 +61,9 @@ namespace OceanDrive {
                 Shared.Call(form, "Play");
                 loading = Shared.Get<LoadingForm>(form, "loading");
                 Button skip = loading.Controls.OfType<Button>().First(b => b.Text.StartsWith("Skip"));
-                Assert.True(Shared.Pump(() => skip.Visible, 60));
+                // Skip shows before the warm step prints; it is pressed once the step reports progress.
+                Label detail = Shared.Get<Label>(loading, "detail");
+                Assert.True(Shared.Pump(() => skip.Visible && detail.Text.Contains(" of 100, "), 60));
                 skip.PerformClick();
                 Assert.True(Shared.Pump(() => Shared.Get<Process>(form, "game") != null, 30));
                 Assert.Contains("100 pipelines known", File.ReadAllText(Path.Combine(Store.LogDir, "prepare.log")));
