@@ -9,7 +9,7 @@ namespace OceanDrive {
     // The launcher run as a player starts it, with victory.exe's stand-in beside it and a data
     // folder of its own.
     public class PlayTests {
-        readonly string data = Path.Combine(Path.GetTempPath(), "od-data-" + Guid.NewGuid().ToString("N"));
+        readonly string data = Shared.Folder();
         string Dir { get { return Path.Combine(data, "OceanDrive"); } }
 
         Process Launcher(params string[] args) {

@@ -36,7 +36,7 @@ namespace OceanDrive {
         }
         // A game folder: game.exe and some files standing for its shaders.
         public static string GameFolder(int files) {
-            string folder = Path.Combine(Path.GetTempPath(), "od-game-" + Guid.NewGuid().ToString("N"));
+            string folder = Folder();
             Directory.CreateDirectory(Path.Combine(folder, "data"));
             File.WriteAllText(Path.Combine(folder, "game.exe"), "title");
             for (int i = 0; i < files; i++) File.WriteAllText(Path.Combine(folder, "data", i + ".bin"), "shader " + i);

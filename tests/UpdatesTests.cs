@@ -14,13 +14,12 @@ namespace OceanDrive {
     // Against the feed's stand-in, stubs/feed/serve.py, on this machine; tests/run.sh has Mono
     // trust its certificate.
     public class UpdatesTests : IDisposable {
-        readonly string site = Path.Combine(Path.GetTempPath(), "od-site-" + Guid.NewGuid().ToString("N"));
+        readonly string site = Shared.Folder();
         readonly Process server;
         readonly string address;
 
         public UpdatesTests() {
             Shared.Fresh();
-            Directory.CreateDirectory(site);
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -99,7 +98,7 @@ namespace OceanDrive {
 
         [Fact]
         public void InstallReplacesTheLaunchersFilesAndStartsTheNewOne() {
-            string here = Path.Combine(Path.GetTempPath(), "od-install-" + Guid.NewGuid().ToString("N"));
+            string here = Shared.Folder();
             Directory.CreateDirectory(Path.Combine(here, "D3D12"));
             byte[] old = File.ReadAllBytes(Path.Combine(Shared.Here, "OceanDrive.exe"));
             // The new launcher here is victory.exe's stand-in, which ends at once.
