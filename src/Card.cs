@@ -23,8 +23,8 @@ namespace OceanDrive {
                     // Windows lets no one open the Properties subkey (OpenSubKey throws SecurityException); key names ignore case.
                     if (string.Equals(sub, "Properties", StringComparison.OrdinalIgnoreCase)) continue;
                     using (RegistryKey adapter = all.OpenSubKey(sub)) {
-                        object name = adapter == null ? null : adapter.GetValue("DriverDesc");
-                        object memory = adapter == null ? null : adapter.GetValue("HardwareInformation.qwMemorySize");
+                        if (adapter == null) continue;
+                        object name = adapter.GetValue("DriverDesc"), memory = adapter.GetValue("HardwareInformation.qwMemorySize");
                         if (name == null || memory == null) continue;
                         double gb = (memory is byte[] ? BitConverter.ToInt64((byte[])memory, 0) : Convert.ToInt64(memory)) / 1073741824.0;
                         if (gb > best.Gb) { best.Name = name.ToString(); best.Gb = gb; }
