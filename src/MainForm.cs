@@ -534,9 +534,10 @@ internal partial class MainForm : ScaledForm {
             System.Threading.ThreadPool.QueueUserWorkItem(delegate {
                 try {
                     ReleaseUpdate release = Updates.Check(feed);
+                    // Versions compare as System.Version, so 1.10 is newer than 1.9. Compared here,
+                    // so a version that isn't one is reported below like any failed check.
+                    bool newer = new Version(release.version) > new Version(Updates.Version);
                     Ui(delegate {
-                        // Versions compare as System.Version, so 1.10 is newer than 1.9.
-                        bool newer = new Version(release.version) > new Version(Updates.Version);
                         availableUpdate = newer ? release : null;
                         updateVersion.Text = "Installed: " + Updates.Version + (newer ? "  /  Available: " + release.version : "  /  Up to date");
                         updateStatus.Text = newer ? "A new release is ready. Download it when you are done playing; the launcher will restart after installation." : "You have the latest version on this feed.";

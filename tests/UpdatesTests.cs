@@ -71,6 +71,10 @@ namespace OceanDrive {
                 Shared.Pump(() => Shared.Get<Button>(form, "checkUpdates").Enabled, 20);
                 Shared.Call(form, "CheckForUpdates", false);
                 Assert.True(Shared.Pump(() => status.Text == "You have the latest version on this feed.", 20));
+                Publish("1.1-beta", new Dictionary<string, byte[]>());
+                Shared.Pump(() => Shared.Get<Button>(form, "checkUpdates").Enabled, 20);
+                Shared.Call(form, "CheckForUpdates", false);
+                Assert.True(Shared.Pump(() => status.Text.StartsWith("Could not check for updates: "), 20));
                 form.Close();
             }
         }
