@@ -24,7 +24,7 @@ internal partial class MainForm : ScaledForm {
             if (memoryWarning != null && MessageBox.Show(this, memoryWarning, "Ocean Drive", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { return; }
             bool fetchD3d12 = D3d12Check.Missing(here);
             if (fetchD3d12 && MessageBox.Show(this, "This is Windows 10. Its own Direct3D 12 refuses the root signatures the game's translated shaders need, and the game would stop at the start.\n\nMicrosoft's newer runtime (the D3D12 Agility SDK, D3D12Core.dll) takes them. Download it now from nuget.org (about 20 MB, once)?\n\nIt goes into the D3D12 folder beside victory.exe and is kept only when Microsoft signed it. It is Microsoft's, under Microsoft's licence (saved beside it).", "Ocean Drive", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { status.Text = "On Windows 10 the game needs Microsoft's Direct3D 12 runtime beside victory.exe."; return; }
-            Dictionary<string, string> env = Settings.Environment_(store, card);
+            Dictionary<string, string> env = Settings.Variables(store, card);
             if (titleBindings) { env["VICTORY_TITLE_BINDINGS"] = "1"; }
             if (directRendering) { env["VICTORY_DIRECT_RENDERING"] = "1"; }
             // Most switches fill a key only when absent, so a value from the settings or the
@@ -82,7 +82,7 @@ internal partial class MainForm : ScaledForm {
         }
 
         void Stage(string stage, string detail, int done, int total) {
-            Ui(delegate { if (loading != null) { loading.Show_(stage, detail, done, total); } });
+            Ui(delegate { if (loading != null) { loading.ShowStage(stage, detail, done, total); } });
         }
 
         void Prepare(string exe, string console, Dictionary<string, string> env, bool fetchD3d12) {

@@ -103,7 +103,7 @@ namespace OceanDrive
         public static bool DlssUsable(Store s, Card card) { return StreamlineDir(s).Length > 0 && (card.Nvidia || card.Gb == 0); }
 
         // the variables this settings set puts in the title's environment
-        public static Dictionary<string, string> Environment_(Store s, Card card)
+        public static Dictionary<string, string> Variables(Store s, Card card)
         {
             var env = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Each base entry is split at its first '=', so a value may itself hold '='. An entry

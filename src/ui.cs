@@ -252,7 +252,7 @@ namespace OceanDrive {
     }
     // "Skip" ends the wait; the rest compiles while the game runs.
     public void CanSkip(bool can) { skip.Visible = can; skip.Enabled = can; }
-    public void Show_(string stageText, string detailText, int done, int total) {
+    public void ShowStage(string stageText, string detailText, int done, int total) {
       stage.Text = stageText; detail.Text = detailText;
       // Maximum is set before Value, and done is capped at total: 12 of 10 shows a full bar
       // instead of throwing. A total of 0 or less, or a negative done, goes back to the marquee.

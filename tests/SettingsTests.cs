@@ -24,7 +24,7 @@ namespace OceanDrive {
         static Dictionary<string, string> Env(Card card, params string[] pairs) {
             Store store = Store.Load();
             for (int i = 0; i < pairs.Length; i += 2) store.Set(pairs[i], pairs[i + 1]);
-            return Settings.Environment_(store, card);
+            return Settings.Variables(store, card);
         }
 
         [Fact]
