@@ -95,7 +95,7 @@ namespace OceanDrive {
         // Greyed, but in the theme: panel fill, dim text.
         Color fill = SystemInformation.HighContrast ? SystemColors.Control : Panel;
         Color ink = SystemInformation.HighContrast ? SystemColors.GrayText : Dim;
-        using (var fill_brush = new SolidBrush(fill)) e.Graphics.FillRectangle(fill_brush, b.ClientRectangle);
+        using (var brush = new SolidBrush(fill)) e.Graphics.FillRectangle(brush, b.ClientRectangle);
         ControlPaint.DrawBorder(e.Graphics, b.ClientRectangle, Color.FromArgb(101, 77, 101), ButtonBorderStyle.Solid);
         TextRenderer.DrawText(e.Graphics, b.Text, b.Font, b.ClientRectangle, ink, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix); };
       return b;
@@ -113,7 +113,7 @@ namespace OceanDrive {
         fill = picked ? SystemColors.Highlight : SystemColors.Window;
         ink = !box.Enabled ? SystemColors.GrayText : (picked ? SystemColors.HighlightText : SystemColors.WindowText);
       }
-      using (var fill_brush = new SolidBrush(fill)) e.Graphics.FillRectangle(fill_brush, e.Bounds);
+      using (var brush = new SolidBrush(fill)) e.Graphics.FillRectangle(brush, e.Bounds);
       if (e.Index >= 0) {
         Rectangle glyph = Rectangle.Inflate(e.Bounds, -3, 0);
         TextRenderer.DrawText(e.Graphics, box.GetItemText(box.Items[e.Index]), box.Font, glyph, ink,
