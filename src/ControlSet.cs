@@ -510,8 +510,8 @@ namespace OceanDrive
                 // hex (32, none) takes the current row default. Its secondary is kept as read.
                 bool loot = previousCatalog && parts[0] == "INPUT_LOOT3" &&
                     primary == 32 && secondary == 0;
-                b.Keys[i * 2] = melee || loot ? Rows[i].Primary : (int)primary;
-                b.Keys[i * 2 + 1] = melee ? Rows[i].Secondary : (int)secondary;
+                b.Keys[i * 2] = melee || loot ? Rows[i].Primary : primary;
+                b.Keys[i * 2 + 1] = melee ? Rows[i].Secondary : secondary;
             }
             return b;
         }

@@ -71,7 +71,7 @@ namespace OceanDrive {
                         // The Tag is the bindings.Keys index that this button edits.
                         b.Tag = 2 * r + k;
                         b.AccessibleName = row.Label + (k == 0 ? ", primary key" : ", secondary key");
-                        b.Click += delegate { Clicked((Button)b); };
+                        b.Click += delegate { Clicked(b); };
                         b.MouseDown += delegate(object sender, MouseEventArgs e) { Pressed((Button)sender, e); };
                         cells[2 * r + k] = b;
                         page.Controls.Add(b);
@@ -151,14 +151,13 @@ namespace OceanDrive {
             };
             page.Controls.AddRange(new Control[] { searchLabel, search, catalogActions });
             for (int k = 0; k < catalogKeys.Length; k++) {
-                int key = k;
                 Button b = Theme.Button("", false);
                 b.Location = new Point(574, 54 + k * 44);
                 b.Width = 240;
-                b.AccessibleName = key == 0 ? "Primary binding" : "Secondary binding";
-                b.Click += delegate { Clicked((Button)b); };
+                b.AccessibleName = k == 0 ? "Primary binding" : "Secondary binding";
+                b.Click += delegate { Clicked(b); };
                 b.MouseDown += delegate(object sender, MouseEventArgs e) { Pressed((Button)sender, e); };
-                catalogKeys[key] = b;
+                catalogKeys[k] = b;
                 page.Controls.Add(b);
             }
             Label note = Theme.Label(

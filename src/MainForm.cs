@@ -601,8 +601,7 @@ internal partial class MainForm : ScaledForm {
                     // without quitting.
                     Ui(delegate { updateBusy = false; installingUpdate = false; quitting = true; Close(); });
                 } catch (Exception e) {
-                    Exception error = e;
-                    Ui(delegate { updateStatus.Text = "Update not installed: " + error.Message; });
+                    Ui(delegate { updateStatus.Text = "Update not installed: " + e.Message; });
                 } finally {
                     // On any failure or cancel the downloaded work is discarded. File errors from
                     // that cleanup are ignored so the UI reset below still happens.

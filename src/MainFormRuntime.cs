@@ -78,7 +78,7 @@ internal partial class MainForm : ScaledForm {
         void Ui(Action a) {
             // Posts without waiting, so the work thread never blocks on the form thread; calls
             // made before the handle exists are dropped.
-            try { if (IsHandleCreated) { BeginInvoke((Delegate)a); } } catch (InvalidOperationException) { }
+            try { if (IsHandleCreated) { BeginInvoke(a); } } catch (InvalidOperationException) { }
         }
 
         void Stage(string stage, string detail, int done, int total) {
@@ -171,7 +171,7 @@ internal partial class MainForm : ScaledForm {
                 Stage("Starting the title", known == 0 ? "First run on this PC: every scene compiles its pipelines the first time it is shown. The first scene keeps the loading picture while they are made (up to two minutes); later ones can be slow and miss objects for about a minute. This is remembered; the next start compiles them here, ahead. F1 while playing: settings." : "The window appears in about half a minute. F1 while playing: settings, restart, quit.", -1, 0);
                 Ui(delegate { Start(exe, console, env); });
             } catch (Exception e) {
-                string message = e.Message; Ui(delegate { BackToLauncher("Could not prepare: " + message); });
+                Ui(delegate { BackToLauncher("Could not prepare: " + e.Message); });
             }
         }
         /// <summary>
