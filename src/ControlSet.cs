@@ -395,7 +395,7 @@ namespace OceanDrive
                     // The string built here is passed as the row's Actions, not its Prompt, so
                     // catalog rows carry no prompt line. The " | " prefix puts menu actions on the
                     // navigation side when Serialize splits on '|'.
-                    string prompt = menu ? " | " + action : action;
+                    string actions = menu ? " | " + action : action;
                     string type = fields[1];
                     int count = int.Parse(fields[2], CultureInfo.InvariantCulture);
                     // stick halves: negative side first, then positive
@@ -403,18 +403,18 @@ namespace OceanDrive
                         if (type == "LX" || type == "LY" || type == "RX" || type == "RY") {
                             bool vy = type.EndsWith("Y", StringComparison.Ordinal);
                             rows.Add(new Binding(4, action + "-", label + (vy ? " up" : " left"),
-                                DefaultKey(type, 1, menu), 0, prompt + "-"));
+                                DefaultKey(type, 1, menu), 0, actions + "-"));
                             rows.Add(new Binding(4, action + "+", label + (vy ? " down" : " right"),
-                                DefaultKey(type, 0, menu), 0, prompt + "+"));
+                                DefaultKey(type, 0, menu), 0, actions + "+"));
                             continue;
                         }
                     }
                     if (count == 2)
-                        prompt += "+";
+                        actions += "+";
                     // INPUT_LOOT3 defaults to 70 instead of its pad key. Load's migration relies
                     // on this when it resets old 20/00 bindings.
                     int def = action == "INPUT_LOOT3" ? 70 : DefaultKey(type, count, menu);
-                    rows.Add(new Binding(4, action, label, def, 0, prompt));
+                    rows.Add(new Binding(4, action, label, def, 0, actions));
                 }
             }
             return rows.ToArray();
