@@ -16,7 +16,7 @@ namespace OceanDrive {
             StartPosition = FormStartPosition.CenterParent;
             MinimumSize = new Size(560, 420);
             ClientSize = new Size(680, 600);
-            Label title = Theme.Label("Ocean Drive by BravoTor", Theme.Head, Theme.Text);
+            Label title = Theme.Label(Brand.Title, Theme.Head, Theme.Text);
             title.Location = new Point(24, 20);
             title.AutoSize = true;
             RichTextBox box = new RichTextBox();

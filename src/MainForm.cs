@@ -140,7 +140,7 @@ internal partial class MainForm : ScaledForm {
                     }
                 }
             }
-            Text = "Ocean Drive by BravoTor";
+            Text = Brand.Title;
             Theme.StyleWindow(this);
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
@@ -213,7 +213,7 @@ internal partial class MainForm : ScaledForm {
                 Controls.Add(page);
             }
 
-            Label heading = Theme.Label("Ocean Drive", Scaling.Font("Bahnschrift", 38f, FontStyle.Bold), Theme.Text);
+            Label heading = Theme.Label(Brand.Name, Scaling.Font("Bahnschrift", 38f, FontStyle.Bold), Theme.Text);
             heading.Location = new Point(0, 8);
             pages[0].Controls.Add(heading);
             Label welcome = Theme.Label("Make yourself at home. Your settings are saved automatically.", Theme.Body, Theme.Dim);
@@ -632,7 +632,7 @@ internal partial class MainForm : ScaledForm {
             }
             bool haveGame = File.Exists(store.Get("game_exe", ""));
             if (!haveGame) {
-                MessageBox.Show(this, "Welcome.\n\nChoose the folder that holds your own copy of the title (the folder with its .exe). It is asked once.", "Ocean Drive", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, "Welcome.\n\nChoose the folder that holds your own copy of the title (the folder with its .exe). It is asked once.", Brand.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 PickGame();
                 haveGame = File.Exists(store.Get("game_exe", ""));
             }
@@ -667,7 +667,7 @@ internal partial class MainForm : ScaledForm {
                         status.Text = "";
                         break;
                     }
-                    if (MessageBox.Show(this, "The title's executable was not found in\n" + dialog.SelectedPath + "\n(nor one folder below). Choose another folder?", "Ocean Drive", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != DialogResult.Retry) { break; }
+                    if (MessageBox.Show(this, "The title's executable was not found in\n" + dialog.SelectedPath + "\n(nor one folder below). Choose another folder?", Brand.Name, MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != DialogResult.Retry) { break; }
                 }
             }
         }
@@ -730,7 +730,7 @@ internal partial class MainForm : ScaledForm {
                 if (dialog.ShowDialog(this) != DialogResult.OK) { return; }
                 string found = InterposerFolder(dialog.SelectedPath, 3);
                 if (found == null) {
-                    MessageBox.Show(this, "No sl.interposer.dll in that folder or below it.", "Ocean Drive", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(this, "No sl.interposer.dll in that folder or below it.", Brand.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
                 store.Set("streamline_dir", found);
@@ -754,7 +754,7 @@ internal partial class MainForm : ScaledForm {
                 IShellLinkW shortcut = (IShellLinkW)new ShellLinkObject();
                 shortcut.SetPath(Application.ExecutablePath);
                 shortcut.SetWorkingDirectory(here);
-                shortcut.SetDescription("Ocean Drive by BravoTor");
+                shortcut.SetDescription(Brand.Title);
                 ((System.Runtime.InteropServices.ComTypes.IPersistFile)shortcut).Save(link, false);
                 return true;
             } catch (Exception) { return false; }

@@ -84,7 +84,7 @@ namespace OceanDrive {
         }
 
         private bool Ask(string text) {
-            return MessageBox.Show(this, text, "Ocean Drive", MessageBoxButtons.YesNo,
+            return MessageBox.Show(this, text, Brand.Name, MessageBoxButtons.YesNo,
                 MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
         }
 
