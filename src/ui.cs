@@ -121,8 +121,8 @@ namespace OceanDrive {
       }
       e.DrawFocusRectangle();
     }
-    public static System.Windows.Forms.Label Label(string text, Font font, Color color) {
-      return new System.Windows.Forms.Label { Text = text, UseMnemonic = false, Font = font, ForeColor = color, BackColor = Color.Transparent, AutoSize = true };
+    public static Label Label(string text, Font font, Color color) {
+      return new Label { Text = text, UseMnemonic = false, Font = font, ForeColor = color, BackColor = Color.Transparent, AutoSize = true };
     }
   }
   // A panel of pick boxes with their hints. menu: a badge per pick telling
@@ -230,7 +230,7 @@ namespace OceanDrive {
   }
   // A small window that stays on screen while the game is being prepared.
   class LoadingForm : ScaledForm {
-    readonly System.Windows.Forms.Label stage, detail; readonly System.Windows.Forms.ProgressBar bar; readonly Button skip;
+    readonly Label stage, detail; readonly ProgressBar bar; readonly Button skip;
     public event Action Cancelled;
     public event Action Skipped;
     public LoadingForm() {
@@ -238,17 +238,17 @@ namespace OceanDrive {
       FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; ControlBox = false;
       // With no automatic scaling, only Scaling.Fit scales this fixed layout.
       StartPosition = FormStartPosition.CenterScreen; BackColor = Theme.Back; AutoScaleMode = AutoScaleMode.None; ClientSize = new Size(560, 236);
-      System.Windows.Forms.Label head = Theme.Label("Getting ready", Theme.Head, Theme.Text); head.Location = new Point(24, 18);
+      Label head = Theme.Label("Getting ready", Theme.Head, Theme.Text); head.Location = new Point(24, 18);
       stage = Theme.Label("", Theme.Body, Theme.Text); stage.Location = new Point(26, 66);
       bar = new ProgressBar(); bar.Location = new Point(26, 94); bar.Size = new Size(508, 14);
       bar.Style = ProgressBarStyle.Marquee; bar.MarqueeAnimationSpeed = 25;
-      detail = new System.Windows.Forms.Label(); detail.Font = Theme.Small; detail.ForeColor = Theme.Dim; detail.Location = new Point(26, 114); detail.Size = new Size(508, 66);
+      detail = new Label(); detail.Font = Theme.Small; detail.ForeColor = Theme.Dim; detail.Location = new Point(26, 114); detail.Size = new Size(508, 66);
       Button cancel = Theme.Button("Cancel", false); cancel.Location = new Point(444, 186); cancel.Width = 90;
       cancel.Click += delegate { if (Cancelled != null) Cancelled(); };
       skip = Theme.Button("Skip: compile while playing", false); skip.Location = new Point(236, 186); skip.Width = 198; skip.Visible = false;
       // Disabled at once, so a second click does not raise Skipped again until CanSkip(true).
       skip.Click += delegate { skip.Enabled = false; if (Skipped != null) Skipped(); };
-      Controls.AddRange(new System.Windows.Forms.Control[] { head, stage, bar, detail, skip, cancel });
+      Controls.AddRange(new Control[] { head, stage, bar, detail, skip, cancel });
     }
     // "Skip" ends the wait; the rest compiles while the game runs.
     public void CanSkip(bool can) { skip.Visible = can; skip.Enabled = can; }
